@@ -56,7 +56,10 @@ namespace DrareVik.Client {
         // PDF: PrinterSettings + PrintDocument, pages rendered at the printer's resolution (at most 300 dpi).
         static string PrintPdf(PrintRequest r) {
             var o = r.Options ?? new Dictionary<string, object>();
-            var ps = new System.Drawing.Printing.PrinterSettings { PrinterName = r.Printer };
+            var ps = new System.Drawing.Printing.PrinterSettings();
+            try {
+                ps.PrinterName = r.Printer;
+            } catch (NullReferenceException) { }                // Mono throws here for a printer CUPS doesn't know
             if (!ps.IsValid) {
                 throw new Exception("Printer not found: " + r.Printer);
             }
