@@ -7,7 +7,10 @@ if ! dpkg -s $PACKAGES >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $PACKAGES
 fi
-grep -q '^FileDevice Yes' /etc/cups/cups-files.conf || echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
+if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
+    echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
+    pkill -x cupsd && sleep 1 || true                     # CUPS reads it only when it starts
+fi
 if ! lpstat -r 2>/dev/null | grep -q "is running"; then
     mkdir -p /run/cups
     cupsd
