@@ -85,15 +85,22 @@ int WritePrinter(PRINTER *p, const void *bytes, int count, int *written) {
     return ok;
 }
 
-static int send_document(PRINTER *p) {
-    char uri[1024], resource[300], buf[8192];
-    ssize_t n;
-    int fd = open(p->spool, O_RDONLY);
-    ipp_t *request = ippNewRequest(IPP_OP_SEND_DOCUMENT);
-    http_status_t status;
-    snprintf(resource, sizeof resource, "/printers/%s", p->name);
+/* an IPP request on the local queue NAME; resource gets its path, /printers/NAME */
+static ipp_t *printer_request(ipp_op_t op, const char *name, char resource[300]) {
+    char uri[1024];
+    ipp_t *request = ippNewRequest(op);
+    snprintf(resource, 300, "/printers/%s", name);
     httpAssembleURI(HTTP_URI_CODING_ALL, uri, sizeof uri, "ipp", NULL, "localhost", ippPort(), resource);
     ippAddString(request, IPP_TAG_OPERATION, IPP_TAG_URI, "printer-uri", NULL, uri);
+    return request;
+}
+
+static int send_document(PRINTER *p) {
+    char resource[300], buf[8192];
+    ssize_t n;
+    int fd = open(p->spool, O_RDONLY);
+    ipp_t *request = printer_request(IPP_OP_SEND_DOCUMENT, p->name, resource);
+    http_status_t status;
     ippAddInteger(request, IPP_TAG_OPERATION, IPP_TAG_INTEGER, "job-id", p->job);
     ippAddString(request, IPP_TAG_OPERATION, IPP_TAG_NAME, "requesting-user-name", NULL, cupsUser());
     ippAddString(request, IPP_TAG_OPERATION, IPP_TAG_MIMETYPE, "document-format", NULL, CUPS_FORMAT_RAW);
@@ -169,13 +176,10 @@ static int resolutions(ppd_file_t *ppd, int32_t *out) {
 }
 
 static int ipp_capability(const char *name, short cap, int32_t *out) {   /* from the queue's IPP attributes */
-    char uri[1024], resource[300];
-    ipp_t *request = ippNewRequest(IPP_OP_GET_PRINTER_ATTRIBUTES), *response;
+    char resource[300];
+    ipp_t *request = printer_request(IPP_OP_GET_PRINTER_ATTRIBUTES, name, resource), *response;
     ipp_attribute_t *a;
     int n = -1, upper;
-    snprintf(resource, sizeof resource, "/printers/%s", name);
-    httpAssembleURI(HTTP_URI_CODING_ALL, uri, sizeof uri, "ipp", NULL, "localhost", ippPort(), resource);
-    ippAddString(request, IPP_TAG_OPERATION, IPP_TAG_URI, "printer-uri", NULL, uri);
     if (!(response = cupsDoRequest(CUPS_HTTP_DEFAULT, request, "/"))) return -1;
     if (cap == DC_COPIES && (a = ippFindAttribute(response, "copies-supported", IPP_TAG_RANGE))) {
         ippGetRange(a, 0, &upper);
