@@ -115,9 +115,10 @@ namespace DrareVik.Client {
                         var ro = new Windows.Data.Pdf.PdfPageRenderOptions();
                         ro.put_DestinationWidth((uint) Math.Max(1, size.Width / 96.0 * dpi));
                         ro.put_DestinationHeight((uint) Math.Max(1, size.Height / 96.0 * dpi));
-                        var ms = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-                        WinRt.Wait(page.RenderToStreamAsync(ms, ro));
-                        current = new System.Drawing.Bitmap(new MemoryStream(WinRt.ToBytes(ms)));
+                        using (var ms = new Windows.Storage.Streams.InMemoryRandomAccessStream()) {
+                            WinRt.Wait(page.RenderToStreamAsync(ms, ro));
+                            current = new System.Drawing.Bitmap(new MemoryStream(WinRt.ToBytes(ms)));
+                        }
                     }
                     if (rotate == 90) current.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
                     else if (rotate == 180) current.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipNone);

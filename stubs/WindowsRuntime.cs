@@ -28,8 +28,10 @@ namespace Windows.Foundation {
 namespace Windows.Storage.Streams {
     public interface IRandomAccessStream { }
 
-    public class InMemoryRandomAccessStream : IRandomAccessStream {
+    public class InMemoryRandomAccessStream : IRandomAccessStream, IDisposable {
         internal Stream Data = new MemoryStream();
+
+        public void Dispose() { Data.Dispose(); }
     }
 }
 
