@@ -28,7 +28,9 @@ namespace DrareVik.Client {
             try {
                 using (var s = new ManagementObjectSearcher(
                     "SELECT Name, PortName, Comment, DriverName, Default, WorkOffline, PrinterStatus FROM Win32_Printer")) {
-                    foreach (ManagementBaseObject o in s.Get()) map[(string) o["Name"]] = o;
+                    using (var found = s.Get()) {
+                        foreach (ManagementBaseObject o in found) map[(string) o["Name"]] = o;
+                    }
                 }
             } catch (Exception) { }
             return map;                     // WMI may be unavailable: degrade, don't die

@@ -11,6 +11,10 @@ namespace System.Management {
         public object this[string name] { get { return Properties[name]; } }
     }
 
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable {
+        public void Dispose() { }                        // the destinations are freed as soon as they are read
+    }
+
     public class ManagementObjectSearcher : IDisposable {
         [StructLayout(LayoutKind.Sequential)]
         struct CupsDest {
@@ -30,8 +34,8 @@ namespace System.Management {
 
         public ManagementObjectSearcher(string query) { }    // the query is always the one on Win32_Printer
 
-        public List<ManagementBaseObject> Get() {
-            var printers = new List<ManagementBaseObject>();
+        public ManagementObjectCollection Get() {
+            var printers = new ManagementObjectCollection();
             IntPtr dests;
             int count = cupsGetDests(out dests);
             try {
