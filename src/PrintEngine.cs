@@ -113,8 +113,8 @@ namespace DrareVik.Client {
                         currentSize = new System.Drawing.SizeF((float) size.Width, (float) size.Height);
                         // render at the printer's resolution
                         var ro = new Windows.Data.Pdf.PdfPageRenderOptions();
-                        ro.put_DestinationWidth((uint) Math.Max(1, size.Width / 96.0 * dpi));
-                        ro.put_DestinationHeight((uint) Math.Max(1, size.Height / 96.0 * dpi));
+                        ro.DestinationWidth = (uint) Math.Max(1, size.Width / 96.0 * dpi);
+                        ro.DestinationHeight = (uint) Math.Max(1, size.Height / 96.0 * dpi);
                         using (var ms = new Windows.Storage.Streams.InMemoryRandomAccessStream()) {
                             WinRt.Wait(page.RenderToStreamAsync(ms, ro));
                             current = new System.Drawing.Bitmap(new MemoryStream(WinRt.ToBytes(ms)));

@@ -96,7 +96,7 @@ namespace Windows.Data.Pdf {
         public IAsyncAction RenderToStreamAsync(IRandomAccessStream output, PdfPageRenderOptions options) {
             return new AsyncWork<bool> { Task = Task.Run(() => {
                 var png = Poppler.Run("pdftoppm", String.Format("-png -f {0} -l {0} -scale-to-x {1} -scale-to-y {2} -",
-                                                               number, options.width, options.height), doc);
+                                                               number, options.DestinationWidth, options.DestinationHeight), doc);
                 png.WriteTo(output.AsStream());
                 return true;
             }) };
@@ -106,11 +106,9 @@ namespace Windows.Data.Pdf {
     }
 
     public class PdfPageRenderOptions {
-        internal uint width, height;
+        public uint DestinationWidth { get; set; }
 
-        public void put_DestinationWidth(uint value) { width = value; }
-
-        public void put_DestinationHeight(uint value) { height = value; }
+        public uint DestinationHeight { get; set; }
     }
 
     static class Poppler {
