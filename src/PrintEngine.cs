@@ -100,10 +100,10 @@ namespace DrareVik.Client {
         static void PrintOnce(PrintRequest r, Windows.Data.Pdf.PdfDocument doc, System.Drawing.Printing.PrinterSettings ps,
                               List<int> pages, int dpi, bool fit, int rotate) {
             int index = 0;
-            using (var doc2 = new System.Drawing.Printing.PrintDocument()) {
-                doc2.PrinterSettings = ps;
-                doc2.DocumentName = String.IsNullOrEmpty(r.Title) ? ("DrareVik job " + r.JobId) : r.Title;
-                doc2.PrintController = new System.Drawing.Printing.StandardPrintController();
+            using (var printDoc = new System.Drawing.Printing.PrintDocument()) {
+                printDoc.PrinterSettings = ps;
+                printDoc.DocumentName = String.IsNullOrEmpty(r.Title) ? ("DrareVik job " + r.JobId) : r.Title;
+                printDoc.PrintController = new System.Drawing.Printing.StandardPrintController();
                 System.Drawing.Bitmap current = null;
                 System.Drawing.SizeF currentSize = System.Drawing.SizeF.Empty;
                 Action load = () => {
@@ -127,11 +127,11 @@ namespace DrareVik.Client {
                         currentSize = new System.Drawing.SizeF(currentSize.Height, currentSize.Width);
                     }
                 };
-                doc2.QueryPageSettings += (s, e) => {
+                printDoc.QueryPageSettings += (s, e) => {
                     load();
                     e.PageSettings.Landscape = currentSize.Width > currentSize.Height;
                 };
-                doc2.PrintPage += (s, e) => {
+                printDoc.PrintPage += (s, e) => {
                     if (current == null) load();
                     var g = e.Graphics;
                     var bounds = e.PageBounds;
@@ -156,10 +156,10 @@ namespace DrareVik.Client {
                         current = null;
                     }
                 };
-                doc2.EndPrint += (s, e) => {
+                printDoc.EndPrint += (s, e) => {
                     if (current != null) { current.Dispose(); current = null; }
                 };
-                doc2.Print();
+                printDoc.Print();
             }
         }
 
@@ -207,8 +207,8 @@ namespace DrareVik.Client {
                 for (int i = 0; i < count; i++) result.Add(i);
                 return result;
             }
-            foreach (var part0 in spec.Split(',')) {
-                string part = part0.Trim();
+            foreach (var rawPart in spec.Split(',')) {
+                string part = rawPart.Trim();
                 if (part.Length == 0) continue;
                 int from, to;
                 int dash = part.IndexOf('-');

@@ -150,21 +150,21 @@ namespace DrareVik.Client {
 
         static List<string> Resolutions(string name, string port) {
             return WithBuffer(name, port, Winspool.DC_ENUMRESOLUTIONS, 8, (buf, n) => {
-                var set = new List<string>();
+                var list = new List<string>();
                 for (int i = 0; i < n; i++) {
                     int x = Marshal.ReadInt32(buf, i * 8), y = Marshal.ReadInt32(buf, i * 8 + 4);
-                    if (x > 0 && y > 0) set.Add(x + "x" + y);
+                    if (x > 0 && y > 0) list.Add(x + "x" + y);
                 }
-                return set.Distinct().ToList();
+                return list.Distinct().ToList();
             }, new List<string>());
         }
 
         static Dictionary<string, object> Papers(string name, string port) {
             var names = Strings(name, port, Winspool.DC_PAPERNAMES, 64);
             var sizes = WithBuffer(name, port, Winspool.DC_PAPERSIZE, 8, (buf, n) => {
-                var set = new List<int[]>();            // POINT is {x, y} in tenths of a millimetre
-                for (int i = 0; i < n; i++) set.Add(new[] { Marshal.ReadInt32(buf, i * 8), Marshal.ReadInt32(buf, i * 8 + 4) });
-                return set;
+                var list = new List<int[]>();           // POINT is {x, y} in tenths of a millimetre
+                for (int i = 0; i < n; i++) list.Add(new[] { Marshal.ReadInt32(buf, i * 8), Marshal.ReadInt32(buf, i * 8 + 4) });
+                return list;
             }, new List<int[]>());
             var result = new Dictionary<string, object>();
             for (int i = 0; i < Math.Min(names.Count, sizes.Count); i++) {
