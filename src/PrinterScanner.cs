@@ -99,7 +99,7 @@ namespace DrareVik.Client {
             int rate = Scalar(name, port, Winspool.DC_PRINTRATE), unit = Scalar(name, port, Winspool.DC_PRINTRATEUNIT);
             var units = new Dictionary<int, string> { { 1, "ppm" }, { 2, "cps" }, { 3, "lpm" }, { 4, "ipm" } };
             caps["printrate"] = rate > 0 && units.ContainsKey(unit)
-                ? (object) new Dictionary<string, object> { { "unit", units[unit] }, { "rate", rate } } : null;
+                ? new Dictionary<string, object> { { "unit", units[unit] }, { "rate", rate } } : null;
             return caps;
         }
 
